@@ -45,7 +45,7 @@ namespace RegisterAddin
             {
                 // Errors are shown to the user instead of being rethrown, so a registration
                 // failure does not fail the commit.
-                Interaction.MsgBox(ex, MsgBoxStyle.OkOnly);
+                Interaction.MsgBox(ex.Message, MsgBoxStyle.OkOnly);
             }
         }
 

@@ -34,7 +34,7 @@ namespace RegisterAddin
             catch (Exception ex)
             {
                 // Any failure, including a missing Office key, ends up here instead of crashing.
-                Interaction.MsgBox(ex, MsgBoxStyle.OkOnly);
+                Interaction.MsgBox(ex.Message, MsgBoxStyle.OkOnly);
             }
         }
 

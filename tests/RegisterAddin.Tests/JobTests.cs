@@ -105,5 +105,13 @@ namespace RegisterAddin.Tests
                 Assert.Empty(common.GetValueNames());
             Assert.Null(Registry.CurrentUser.OpenSubKey(Office + @"\14.0\Excel"));
         }
+
+        [Fact]
+        public void WithNoOfficeKeyBothJobsShowTheError()
+        {
+            var message = Assert.Throws<NullReferenceException>(() => Registry.CurrentUser.OpenSubKey(Office).GetSubKeyNames()).Message;
+            Assert.Equal(message, Assert.Single(Shown(Module1.Main)));
+            Assert.Equal(message, Assert.Single(Shown(Install)));
+        }
     }
 }
