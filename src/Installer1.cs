@@ -73,7 +73,10 @@ namespace RegisterAddin
                         // Any OPEN value already naming the add-in, in any letter case, means it
                         // is registered, so nothing is written.
                         if (name.StartsWith("OPEN") && regKey.GetValue(name).ToString().ToLower().Contains("the analyser"))
+                        {
+                            regKey.Close();
                             return;
+                        }
                     }
 
                     // A slot whose value is missing or empty is free.

@@ -60,7 +60,10 @@ namespace RegisterAddin
                         // Each pass stops early if any OPEN value already mentions the add-in,
                         // ignoring letter case.
                         if (name.StartsWith("OPEN") && regKey.GetValue(name).ToString().ToLower().Contains("the analyser"))
+                        {
+                            regKey.Close();
                             return;
+                        }
                     }
 
                     // A missing value reads back as "" and counts as a free slot.
@@ -68,7 +71,7 @@ namespace RegisterAddin
                     {
                         // regKey is read-only, so a writable handle is opened for the write.
                         var newKey = Registry.CurrentUser.CreateSubKey(@"SOFTWARE\Microsoft\Office\" + ExcelVersion + "\\Excel\\Options");
-                        newKey.SetValue("OPEN" + slotnum, "\"" + progfiles + "\\The Analyser\\Excel AddIns\\The Analyser-AddIn64-packed.xll_test\"");
+                        newKey.SetValue("OPEN" + slotnum, "\"" + progfiles + "\\The Analyser\\Excel AddIns\\The Analyser-AddIn64-packed.xll\"");
                         newKey.Close();
                         ok = "yes";
                     }

@@ -68,7 +68,7 @@ namespace RegisterAddin.Tests
             Options("16.0").Close();
             Assert.Equal(new[] { "Addin Registered" }, Shown(Module1.Main));
             using var key = Options("16.0");
-            Assert.Equal(AddIn("The Analyser-AddIn64-packed.xll_test"), key.GetValue("OPEN"));
+            Assert.Equal(AddIn("The Analyser-AddIn64-packed.xll"), key.GetValue("OPEN"));
         }
 
         [Fact]
