@@ -26,15 +26,11 @@ namespace RegisterAddin
             base.Commit(savedState);
             try
             {
-                var regkeys = default(RegistryKey);
-                regkeys = Registry.CurrentUser.OpenSubKey(@"SOFTWARE\Microsoft\Office\");
+                var regkeys = Registry.CurrentUser.OpenSubKey(@"SOFTWARE\Microsoft\Office\");
                 var regnames = regkeys.GetSubKeyNames();
                 regkeys.Close();
-                string office;
-                string[] loopTo = regnames;
-                foreach (var tempLoopVar_office in loopTo)
+                foreach (var office in regnames)
                 {
-                    office = tempLoopVar_office;
                     // Only version-numbered subkeys such as "16.0" are treated as office versions;
                     // any other subkey is skipped.
                     if (office.Contains(".0"))

@@ -13,16 +13,12 @@ namespace RegisterAddin
         {
             try
             {
-                var regkeys = default(RegistryKey);
                 // The version scan matches Installer1.Commit.
-                regkeys = Registry.CurrentUser.OpenSubKey(@"SOFTWARE\Microsoft\Office\");
+                var regkeys = Registry.CurrentUser.OpenSubKey(@"SOFTWARE\Microsoft\Office\");
                 var regnames = regkeys.GetSubKeyNames();
                 regkeys.Close();
-                string office;
-                string[] loopTo = regnames;
-                foreach (var tempLoopVar_office in loopTo)
+                foreach (var office in regnames)
                 {
-                    office = tempLoopVar_office;
                     if (office.Contains(".0"))
                         WriteRegistry(office);
                 }
